@@ -7,7 +7,6 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using System.Windows.Navigation;
-using CloudNotes.ViewModels;
 
 
 namespace CloudNotes
