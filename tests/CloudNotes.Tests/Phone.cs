@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using PhoneStandIn;
+using SkiaSharp;
 
 namespace CloudNotes.Tests
 {
@@ -49,6 +50,19 @@ namespace CloudNotes.Tests
         public BabyMemo[] Stored
         {
             get { return new dbDataContext("Data Source=isostore:/db.sdf").Items.OrderByDescending(m => m.ID).ToArray(); }
+        }
+
+        /// <summary>Writes a JPEG of the given size into the phone's folder and gives its path.</summary>
+        public string Photo(int width, int height)
+        {
+            var path = Path.Combine(Folder, width + "x" + height + ".jpg");
+            using (var bitmap = new SKBitmap(width, height))
+            {
+                bitmap.Erase(new SKColor(200, 120, 40));
+                using (var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90))
+                    File.WriteAllBytes(path, data.ToArray());
+            }
+            return path;
         }
 
         public void Dispose()
