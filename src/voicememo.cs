@@ -249,13 +249,12 @@ namespace CloudNotes
                                 MemoryStream stream2 = new MemoryStream();
                                 soundstream.CopyTo(stream2);
                                 // Skips the 44-byte header written by WriteHeader so only PCM
-                                // samples reach the playback stream; WriteTo copies the whole
-                                // buffer no matter where the position is.
+                                // samples reach the playback stream; CopyTo starts at the position.
                                 stream2.Seek(44, SeekOrigin.Begin);
                                 // Store the buffer in the MemoryStream for later decode
                                 stream.Seek(0, SeekOrigin.Begin);
                                 stream.SetLength(0);
-                                stream2.WriteTo(stream);
+                                stream2.CopyTo(stream);
 
                                 SetButtonStates(true, true, false, true);
                                 UserHelp.Text = "点击播放\n或 录音";
@@ -478,8 +477,8 @@ namespace CloudNotes
 
         private void textMenuItem_Click(object sender, EventArgs e)
         {
-			// For a new memo selectedItem is null, so this query carries an empty value.
-			NavigationService.Navigate(new Uri("/textmemo.xaml?selectedItem=" + selectedItem, UriKind.Relative));
+			// For a new memo selectedItem is null, so the text page opens as for a new memo.
+			NavigationService.Navigate(new Uri(selectedItem == null ? "/textmemo.xaml" : "/textmemo.xaml?selectedItem=" + selectedItem, UriKind.Relative));
         }
     }
 }
