@@ -344,15 +344,15 @@ namespace CloudNotes
                 // triggers its creation.
                 if (smallpicSkyDrive.ID == string.Empty)
                 {
-                    this.CreateFolder("smallpic");
+                    this.CreateSubFolder("smallpic");
                 }
                 if (bigpicSkyDrive.ID == string.Empty)
                 {
-                    this.CreateFolder("bigpic");
+                    this.CreateSubFolder("bigpic");
                 }
                 if (soundSkyDrive.ID == string.Empty)
                 {
-                    this.CreateFolder("sound");
+                    this.CreateSubFolder("sound");
                 }
 
 
