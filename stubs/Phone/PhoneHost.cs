@@ -152,22 +152,30 @@ namespace PhoneStandIn
             return Elements(page).OfType<Button>().FirstOrDefault(b => Text(b.Read("Content")) == target);
         }
 
+        T Find<T>(string target) where T : class
+        {
+            var found = Find(target) as T;
+            if (found == null) throw new ArgumentException("No " + (typeof(T) == typeof(object) ? "element" : typeof(T).Name) + " named " + target + " on the screen");
+            return found;
+        }
+
         public void Tap(string target)
         {
-            var found = Find(target);
+            var found = Find<object>(target);
             var item = found as ApplicationBarMenuItem;
+            var element = found as UIElement;
+            if (item == null && element == null) throw new ArgumentException(target + " cannot be tapped");
             if (item != null && !item.IsEnabled) { Out.WriteLine(target + " is disabled"); return; }
-            if (found == null) throw new ArgumentException("Nothing named " + target + " on the screen");
             Run(() =>
             {
                 if (item != null) item.RaiseClick();
-                else if (found is Button) ((Button)found).RaiseClick();
-                else if (found is SignInButton) ((SignInButton)found).SignIn();
+                else if (element is Button) ((Button)element).RaiseClick();
+                else if (element is SignInButton) ((SignInButton)element).SignIn();
                 else
                 {
-                    var listener = GestureService.Find((DependencyObject)found);
-                    if (listener != null) listener.RaiseTap(found);
-                    ((UIElement)found).RaiseTap();
+                    var listener = GestureService.Find(element);
+                    if (listener != null) listener.RaiseTap(element);
+                    element.RaiseTap();
                 }
             });
         }
@@ -175,7 +183,7 @@ namespace PhoneStandIn
         /// <summary>Touches a row of a list: it becomes the selected one, and the list is tapped.</summary>
         public void Select(string list, int index)
         {
-            var box = (ListBox)Find(list);
+            var box = Find<ListBox>(list);
             if (index < 0 || index >= box.Shown().Cast<object>().Count()) throw new ArgumentOutOfRangeException("index");
             Run(() =>
             {
@@ -186,19 +194,19 @@ namespace PhoneStandIn
 
         public void Type(string box, string text)
         {
-            var textBox = (TextBox)Find(box);
+            var textBox = Find<TextBox>(box);
             Run(() => textBox.Text = text);
         }
 
         public void Drag(string target, double dx, double dy)
         {
-            var element = (UIElement)Find(target);
+            var element = Find<UIElement>(target);
             Run(() => GestureService.GetGestureListener(element).RaiseDrag(element, dx, dy));
         }
 
         public void Pinch(string target, double x0, double y0, double x1, double y1, double ratio)
         {
-            var element = (UIElement)Find(target);
+            var element = Find<UIElement>(target);
             Run(() => GestureService.GetGestureListener(element).RaisePinch(element, new Point(x0, y0), new Point(x1, y1), ratio));
         }
 
@@ -253,7 +261,7 @@ namespace PhoneStandIn
                     default: Out.WriteLine("commands: tap NAME|TEXT, select LIST ROW, type BOX TEXT, drag NAME DX DY, pinch NAME X0 Y0 X1 Y1 RATIO, wait MS, back, show"); return;
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is InvalidCastException || e is NullReferenceException)
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
             {
                 Out.WriteLine(e.Message);
                 return;

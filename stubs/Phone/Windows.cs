@@ -140,7 +140,7 @@ namespace System.Windows
         /// <summary>Modal, as on the phone: the shell prints the message and reads the answer.</summary>
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
-            var answer = PhoneHost.Current.Ask(caption + ": " + messageBoxText + (button == MessageBoxButton.OKCancel ? " [ok/cancel]" : " [ok]"));
+            var answer = PhoneHost.Current.Ask((caption.Length > 0 ? caption + ": " : "") + messageBoxText + (button == MessageBoxButton.OKCancel ? " [ok/cancel]" : " [ok]"));
             if (button == MessageBoxButton.OK || string.Equals(answer.Trim(), "ok", StringComparison.OrdinalIgnoreCase))
                 return MessageBoxResult.OK;
             return MessageBoxResult.Cancel;
