@@ -45,9 +45,8 @@ namespace Microsoft.Live
 
     public class LiveConnectClient
     {
-        public LiveConnectClient(LiveConnectSession session) { Session = session; }
+        public LiveConnectClient(LiveConnectSession session) { }
 
-        public LiveConnectSession Session { get; private set; }
         public event EventHandler<LiveOperationCompletedEventArgs> GetCompleted;
         public event EventHandler<LiveOperationCompletedEventArgs> PostCompleted;
         public event EventHandler<LiveOperationCompletedEventArgs> UploadCompleted;

@@ -271,12 +271,11 @@ namespace Microsoft.Phone.Tasks
     public class PhotoResult : TaskEventArgs
     {
         public Stream ChosenPhoto { get; internal set; }
-        public string OriginalFileName { get; internal set; }
 
         internal static PhotoResult From(string answer)
         {
             if (answer.Length == 0) return new PhotoResult { TaskResult = TaskResult.Cancel };
-            return new PhotoResult { TaskResult = TaskResult.OK, OriginalFileName = answer, ChosenPhoto = new MemoryStream(File.ReadAllBytes(answer)) };
+            return new PhotoResult { TaskResult = TaskResult.OK, ChosenPhoto = new MemoryStream(File.ReadAllBytes(answer)) };
         }
     }
 

@@ -338,7 +338,6 @@ namespace System.Windows.Navigation
 
         internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame) { this.frame = frame; }
 
-        public bool CanGoBack { get { return frame.CanGoBack; } }
         public bool Navigate(Uri source) { return frame.Navigate(source); }
         public void GoBack() { frame.GoBack(); }
     }
@@ -352,6 +351,5 @@ namespace System.Windows.Threading
         public TimeSpan Interval { get; set; }
         public event EventHandler Tick;
         public void Start() { UiLoop.StartTimer(this, Interval, () => Tick?.Invoke(this, EventArgs.Empty)); }
-        public void Stop() { UiLoop.StopTimer(this); }
     }
 }
