@@ -41,16 +41,18 @@ namespace CloudNotes
 
         private double initialAngle;
         private double initialScale;
+        GameTimer timer;
         
         public viewer()
         {
             InitializeComponent();
 
             // Timer to simulate the XNA game loop (audio playback is from XNA)
-            GameTimer timer = new GameTimer();
+            timer = new GameTimer();
             timer.UpdateInterval = TimeSpan.FromMilliseconds(33);
             // SoundEffect playback needs FrameworkDispatcher pumped; GameTimer runs this on the UI
-            // thread, and exceptions are swallowed so the timer keeps running.
+            // thread, and exceptions are swallowed so the timer keeps running until the page is
+            // left with back.
             timer.Update += delegate { try { FrameworkDispatcher.Update(); } catch { } };
             timer.Start();
 
@@ -100,6 +102,8 @@ namespace CloudNotes
         }
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
+            if (e.NavigationMode == NavigationMode.Back)
+                timer.Stop();
             base.OnNavigatedFrom(e);
         }
 
@@ -231,7 +235,7 @@ namespace CloudNotes
                     }
                 }
             }
-            catch (NullReferenceException)
+            catch (Exception)
             {
                 MessageBox.Show("无法读取 " + SoundFilePath);
             }

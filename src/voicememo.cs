@@ -24,7 +24,8 @@ namespace CloudNotes
     {
         /// <summary>
         /// Microphone.Default is shared by the whole app; this page only attaches its BufferReady
-        /// handler while recording and detaches it in stopButton_Click.
+        /// handler while recording and detaches it in stopButton_Click, which also runs when the
+        /// page is left with back while recording.
         /// </summary>
         Microphone microphone = Microphone.Default;
 
@@ -64,21 +65,22 @@ namespace CloudNotes
         private string isoVoiceFileName = "";
         private BabyMemo memo;
         /// <summary>
-        /// Set once recording starts and cleared only by saveButton_Click, so leaving the page
-        /// after recording without the save button asks whether to save.
+        /// Set once recording starts and cleared once the recording is saved, by saveButton_Click or
+        /// the prompt, so leaving the page after recording without saving asks whether to save.
         /// </summary>
         private bool changed = false;
         /// <summary>
-        /// True when the page was opened without selectedItem; then the memo is inserted on save
-        /// rather than updated, and delete skips the database.
+        /// True when the page was opened without selectedItem, until the memo is first saved; then
+        /// the memo is inserted on save rather than updated, and delete skips the database.
         /// </summary>
         private bool newitem = false;
+        DispatcherTimer dt;
 
         public voicememo()
         {
             InitializeComponent();
             // Timer to simulate the XNA game loop (Microphone is from XNA)
-            DispatcherTimer dt = new DispatcherTimer();
+            dt = new DispatcherTimer();
             // 33 ms is about 30 updates per second, frequent enough for XNA audio and microphone
             // events to be pumped and for the end of playback to be noticed promptly.
             dt.Interval = TimeSpan.FromMilliseconds(33);
@@ -159,8 +161,8 @@ namespace CloudNotes
         // Stop recording or playing, whichever is appropriate
         private void stopButton_Click(object sender, EventArgs e)
         {
-            // The microphone is checked first because soundInstance may still be null when nothing
-            // has been played yet.
+            // soundInstance is null until the playback thread of the first play has created it, so
+            // it is checked before its state is read.
             if (microphone.State == MicrophoneState.Started)
             {
                 // In RECORD mode, user clicked the 
@@ -168,7 +170,7 @@ namespace CloudNotes
                 microphone.BufferReady -= new EventHandler<EventArgs>(microphone_BufferReady);
                 microphone.Stop();
             }
-            else if (soundInstance.State == SoundState.Playing)
+            else if (soundInstance != null && soundInstance.State == SoundState.Playing)
             {
                 // In PLAY mode, user clicked the 
                 // stop button to end playing back
@@ -263,7 +265,7 @@ namespace CloudNotes
                     }
                 }
             }
-			else
+			else if (memo == null)
 			{
 				newitem = true;
 				// memotime reuses the time set in the constructor, which is the same time as the
@@ -273,6 +275,12 @@ namespace CloudNotes
         }
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back)
+            {
+                dt.Stop();
+                if (microphone.State == MicrophoneState.Started)
+                    stopButton_Click(this, EventArgs.Empty);
+            }
             if (changed)
             {
                 // Runs on every navigation away, including to the text page, while there are
@@ -306,11 +314,13 @@ namespace CloudNotes
                     if (newitem)
                     {
                         App.ViewModel.AddBabyMemo(memo);
+                        newitem = false;
                     }
                     else
                     {
                         App.ViewModel.SaveChangesToDB();
                     }
+                    changed = false;
                 }
             }
             base.OnNavigatedFrom(e);

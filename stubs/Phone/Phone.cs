@@ -57,8 +57,8 @@ namespace Microsoft.Phone.Controls
             UiLoop.Post(() =>
             {
                 var page = backStack.Pop();
-                ((PhoneApplicationPage)Content).NavigatedFrom(new NavigationEventArgs(page.Source, page));
-                Show(page);
+                ((PhoneApplicationPage)Content).NavigatedFrom(new NavigationEventArgs(page.Source, page, NavigationMode.Back));
+                Show(page, NavigationMode.Back);
             });
         }
 
@@ -91,17 +91,17 @@ namespace Microsoft.Phone.Controls
             var old = Content as PhoneApplicationPage;
             if (old != null)
             {
-                old.NavigatedFrom(new NavigationEventArgs(source, page));
+                old.NavigatedFrom(new NavigationEventArgs(source, page, NavigationMode.New));
                 backStack.Push(old);
             }
-            Show(page);
+            Show(page, NavigationMode.New);
         }
 
-        void Show(PhoneApplicationPage page)
+        void Show(PhoneApplicationPage page, NavigationMode mode)
         {
             Content = page;
             page.Parent = this;
-            var e = new NavigationEventArgs(page.Source, page);
+            var e = new NavigationEventArgs(page.Source, page, mode);
             Navigated?.Invoke(this, e);
             page.NavigatedTo(e);
             page.RaiseLoaded();

@@ -45,6 +45,11 @@ namespace PhoneStandIn
             lock (gate) timers[key] = new Timer { Interval = interval, Tick = tick, Due = DateTime.UtcNow + interval };
         }
 
+        public static void StopTimer(object key)
+        {
+            lock (gate) timers.Remove(key);
+        }
+
         internal static void Reset()
         {
             lock (gate) { queue.Clear(); timers.Clear(); }

@@ -313,10 +313,13 @@ namespace System.Windows.Navigation
 {
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(Uri uri, object content) { Uri = uri; Content = content; }
+        public NavigationEventArgs(Uri uri, object content, NavigationMode mode) { Uri = uri; Content = content; NavigationMode = mode; }
         public Uri Uri { get; private set; }
         public object Content { get; private set; }
+        public NavigationMode NavigationMode { get; private set; }
     }
+
+    public enum NavigationMode { New, Back }
 
     public class NavigationFailedEventArgs : EventArgs
     {
@@ -351,5 +354,6 @@ namespace System.Windows.Threading
         public TimeSpan Interval { get; set; }
         public event EventHandler Tick;
         public void Start() { UiLoop.StartTimer(this, Interval, () => Tick?.Invoke(this, EventArgs.Empty)); }
+        public void Stop() { UiLoop.StopTimer(this); }
     }
 }

@@ -26,6 +26,7 @@ namespace Microsoft.Xna.Framework
         public TimeSpan UpdateInterval { get; set; }
         public event EventHandler<GameTimerEventArgs> Update;
         public void Start() { UiLoop.StartTimer(this, UpdateInterval, () => Update?.Invoke(this, new GameTimerEventArgs())); }
+        public void Stop() { UiLoop.StopTimer(this); }
     }
 }
 

@@ -122,6 +122,38 @@ namespace CloudNotes.Tests
             phone.Host.Answer("ok", "ok");
             phone.Host.Tap("播放");
             Assert.Contains("无法读取 " + memo.sound, phone.Output.ToString());
+            File.WriteAllText(Path.Combine(phone.Store, memo.sound.Replace('\\', '/')), "not a wave file");
+            phone.Host.Answer("ok", "ok");
+            phone.Host.Tap("播放");
+            Assert.False(phone.Host.Closed);
+        }
+
+        [Fact]
+        public void LeavingWhileRecordingStopsTheMicrophone()
+        {
+            phone.Host.Tap("voice");
+            phone.Host.Tap("recordButton");
+            phone.Host.Answer("cancel");
+            phone.Host.Back();
+            phone.Host.Tap("voice");
+            Record();
+            phone.Host.Tap("saveButton");
+            Assert.Equal(Expected(32000), SoundFile(phone.Stored.Single()));
+        }
+
+        [Fact]
+        public void ANewVoiceMemoSavedOnTheWayToTheTextPageIsSavedOnce()
+        {
+            phone.Host.Tap("voice");
+            Record();
+            phone.Host.Answer("ok");
+            phone.Host.Tap("文字");
+            phone.Host.Back();
+            phone.Host.Tap("文字");
+            phone.Host.Back();
+            phone.Host.Tap("saveButton");
+            Assert.False(phone.Host.Closed);
+            Assert.Equal(Expected(32000), SoundFile(phone.Stored.Single()));
         }
 
         [Fact]
