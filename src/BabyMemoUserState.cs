@@ -20,5 +20,6 @@ namespace CloudNotes
         /// </summary>
         public string uploadtype;
         public BabyMemo memo;
+        public IsolatedStorageFileStream fileStream;
     }
 }

@@ -248,8 +248,6 @@ namespace CloudNotes
                     default:
                         break;
                 }
-                // After this line cloudnotesAlbum points at the last subfolder that answered.
-                this.cloudnotesAlbum = album;
 
             }else
             {
@@ -435,7 +433,7 @@ namespace CloudNotes
 
             LiveConnectClient client = new LiveConnectClient(App.Session);
             client.DownloadCompleted += new EventHandler<LiveDownloadCompletedEventArgs>(downloadClient_DownloadCompleted);
-            client.DownloadAsync(SelectedPhoto.ID + "/content");
+            client.DownloadAsync(SelectedPhoto.ID + "/content", SelectedPhoto.Title);
         }
 
         private void downloadClient_DownloadCompleted(object sender, LiveDownloadCompletedEventArgs e)
@@ -446,9 +444,9 @@ namespace CloudNotes
                 // out whole.
                 var memoryStream = (MemoryStream)e.Result;
 
-                // The file is named from SelectedPhoto at completion time, so a selection changed
-                // mid-download names the file after the new photo.
-                string imageName = SelectedPhoto.Title;
+                // The file is named after the photo selected when the download started, which
+                // travels as the user state.
+                string imageName = (string)e.UserState;
 
                 IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
                 // An existing file of the same name is deleted first, so the new download replaces
@@ -466,18 +464,18 @@ namespace CloudNotes
         }
         
         /// <summary>
-        /// The counter rises even when the file is absent, and no completion then brings it back
-        /// down, so IsUpLoaded stays false.
+        /// The counter rises only when the file exists and its upload starts, so that upload's
+        /// completion brings it back down.
         /// </summary>
         internal void Upload(SkydriveAlbum tmpSkyDrivePath, string pathfilename, BabyMemo memo, String uploadtype)
         {
-            uploadCounter++;
             IsUpLoaded = false;
             IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
             IsolatedStorageFileStream fileStream;
 
             if (store.FileExists(pathfilename))
             {
+                uploadCounter++;
                 fileStream = store.OpenFile(pathfilename, FileMode.Open, FileAccess.Read);
 
 
@@ -490,6 +488,7 @@ namespace CloudNotes
                 BabyMemoUserState tmpUserState = new BabyMemoUserState();
                 tmpUserState.memo = memo;
                 tmpUserState.uploadtype = uploadtype;
+                tmpUserState.fileStream = fileStream;
 
                 client.UploadAsync(tmpSkyDrivePath.ID, fileName, fileStream,tmpUserState);
             }
@@ -498,9 +497,10 @@ namespace CloudNotes
         
         private void uploadClient_UploadCompleted(object sender, LiveOperationCompletedEventArgs e)
         {
-            // Decremented before the error check, so a failed upload also clears its pending
-            // count.
+            // Decremented and the file closed before the error check, so a failed upload also
+            // clears its pending count.
             uploadCounter--;
+            ((BabyMemoUserState)e.UserState).fileStream.Close();
             IsUpLoaded = true;
             if (e.Error == null)
             {

@@ -184,9 +184,9 @@ namespace CloudNotes
                     String bigpic = "bigpic\\" + imagename + ".jpg";
                     //存储图片，小图片路径，大图片路径
                     byte[] fileBytes = null;
-                    // A single Read is trusted to fill the whole buffer with the full photo.
+                    // The buffer is filled with the full photo, however many reads that takes.
                     fileBytes = new byte[e.ChosenPhoto.Length];
-                    e.ChosenPhoto.Read(fileBytes, 0, fileBytes.Length);
+                    e.ChosenPhoto.ReadExactly(fileBytes, 0, fileBytes.Length);
                     // The full-size file is written from the raw bytes, keeping the picture as it
                     // was taken.
                     SaveToLocalStorage(fileBytes, imagename + ".jpg", "bigpic");
@@ -255,7 +255,7 @@ namespace CloudNotes
                     //存储图片，小图片路径，大图片路径
                     byte[] fileBytes = null;
                     fileBytes = new byte[e.ChosenPhoto.Length];
-                    e.ChosenPhoto.Read(fileBytes, 0, fileBytes.Length);
+                    e.ChosenPhoto.ReadExactly(fileBytes, 0, fileBytes.Length);
                     // Same steps as a camera photo: raw bytes go into bigpic, a 200-pixel-wide
                     // thumbnail goes into smallpic, and both get the same time-based name.
                     SaveToLocalStorage(fileBytes, imagename + ".jpg", "bigpic");

@@ -169,9 +169,9 @@ namespace Microsoft.Live
             }, userState);
         }
 
-        public void DownloadAsync(string path)
+        public void DownloadAsync(string path, object userState)
         {
-            var args = new LiveDownloadCompletedEventArgs();
+            var args = new LiveDownloadCompletedEventArgs { UserState = userState };
             string rest;
             var full = Resolve(path, out rest);
             if (full == null || rest != "content" || !File.Exists(full)) args.Error = NotFound(path);
