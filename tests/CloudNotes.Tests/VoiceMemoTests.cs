@@ -32,9 +32,14 @@ namespace CloudNotes.Tests
             phone.Host.Tap("stopButton");
         }
 
+        string SoundPath(BabyMemo memo)
+        {
+            return Path.Combine(phone.Store, memo.sound.Replace('\\', '/'));
+        }
+
         byte[] SoundFile(BabyMemo memo)
         {
-            return File.ReadAllBytes(Path.Combine(phone.Store, memo.sound.Replace('\\', '/')));
+            return File.ReadAllBytes(SoundPath(memo));
         }
 
         byte[] Expected(int samples)
@@ -118,11 +123,11 @@ namespace CloudNotes.Tests
             phone.Host.Tap("播放");
             Assert.False(phone.Host.Closed);
             Assert.DoesNotContain("无法读取", phone.Output.ToString());
-            File.Delete(Path.Combine(phone.Store, memo.sound.Replace('\\', '/')));
+            File.Delete(SoundPath(memo));
             phone.Host.Answer("ok", "ok");
             phone.Host.Tap("播放");
             Assert.Contains("无法读取 " + memo.sound, phone.Output.ToString());
-            File.WriteAllText(Path.Combine(phone.Store, memo.sound.Replace('\\', '/')), "not a wave file");
+            File.WriteAllText(SoundPath(memo), "not a wave file");
             phone.Host.Answer("ok", "ok");
             phone.Host.Tap("播放");
             Assert.False(phone.Host.Closed);
