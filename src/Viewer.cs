@@ -199,6 +199,9 @@ namespace CloudNotes
         {
             if(!voicefile.Equals(""))
             {
+                // The sound of the last press is released before the file is loaded again.
+                if (birdSound != null)
+                    birdSound.Dispose();
                 LoadSound(voicefile, out birdSound);
                 try
                 {

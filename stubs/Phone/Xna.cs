@@ -92,7 +92,7 @@ namespace Microsoft.Xna.Framework.Audio
         }
     }
 
-    public sealed class SoundEffect
+    public sealed class SoundEffect : IDisposable
     {
         internal readonly TimeSpan Duration;
 
@@ -151,6 +151,9 @@ namespace Microsoft.Xna.Framework.Audio
             CreateInstance().Play();
             return true;
         }
+
+        /// <summary>Holds no native memory here, so there is nothing to release.</summary>
+        public void Dispose() { }
     }
 
     public sealed class SoundEffectInstance
